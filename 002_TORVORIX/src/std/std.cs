@@ -46,6 +46,17 @@ namespace std
         }
     }
 
+    /// <summary>
+    /// A list of native UTF-16 strings: items points at count string pointers.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    [MiscellaneousBits(0x40), DebugInfoInPDB, NativeCppClass, UnsafeValueType]
+    internal unsafe struct NativeStringVector
+    {
+        public int count;
+        public char** items;
+    }
+
     [MiscellaneousBits(0x40), DebugInfoInPDB, NativeCppClass]
     internal struct NativeMarker
     {
