@@ -111,8 +111,8 @@ namespace VGP_UI
                         if (App._vgpEngine.AsioSampleRate == (double.Parse(supportedSampleRates[i]) * 1000.0))
                         {
                             cbSampleRate.SelectedIndex = cbSampleRate.Items.Count - 1;
-                            // The rate in use is written back to settings but not saved here;
-                            // saving happens on a driver change.
+                            // The rate in use is written back to settings; it is saved where a
+                            // rate or a driver is chosen.
                             Settings.Default.ASIOSampleRate = double.Parse(supportedSampleRates[i]) * 1000.0;
                         }
                     }
@@ -133,6 +133,7 @@ namespace VGP_UI
                     App._vgpEngine.AsioSampleRate = double.Parse(cbSampleRate.SelectedItem.ToString());
                 }
                 UpdateStats();
+                Settings.Default.Save();
             }
         }
 

@@ -174,6 +174,7 @@ namespace VGP_UI
             // The handle exists only once the window has loaded; the pedalboard callback sends its
             // characters to it.
             _windowHandle = new System.Windows.Interop.WindowInteropHelper(this).Handle;
+            System.Windows.Interop.HwndSource.FromHwnd(_windowHandle).AddHook(pedalboardWndProc);
             _pbd.SetKeypressCallback(new KeypressCallbackDelegate(pedalboadKeypressCallback));
 
             _dispatcherTimer = new DispatcherTimer();
@@ -198,7 +199,7 @@ namespace VGP_UI
             {
                 VGPMessageBox mb = new VGPMessageBox();
                 string patchName = "<untitled>";
-                if (cbPatchName.SelectedIndex != -1 && cbPatchName.SelectedIndex < _patchList.Count)
+                if (_currentPatchIndex != -1 && _currentPatchIndex < _patchList.Count)
                 {
                     patchName = _patchList[_currentPatchIndex].Name;
                 }
@@ -469,7 +470,7 @@ namespace VGP_UI
             _vstEffectList.LoadVstEffectInfo();
             lbEffects.DataContext = _vstEffectList.VstEffectDataSet.Tables[0];
             cbEffectFilter.DataContext = categories;
-            if (currentFilter <= cbEffectFilter.Items.Count)
+            if (currentFilter < cbEffectFilter.Items.Count)
             {
                 cbEffectFilter.SelectedIndex = currentFilter;
             }
@@ -920,12 +921,23 @@ namespace VGP_UI
         // End of Patch Functions
 
         // Effect Context Menu Handlers
+        /// <summary>
+        /// The element whose row a handler acts on: the button in the row, or for an item of the
+        /// effect context menu, which lies in the menu's popup outside the list, the row the menu
+        /// was opened on.
+        /// </summary>
+        private DependencyObject EffectRowElement(object sender)
+        {
+            MenuItem menuItem = sender as MenuItem;
+            return menuItem != null ? ((ContextMenu)menuItem.Parent).PlacementTarget : (DependencyObject)sender;
+        }
+
         private void btnVstEditEffect_Click(object sender, RoutedEventArgs e)
         {
-            ListBoxItem itemSelected = (ListBoxItem)lbPreChannel.ContainerFromElement((DependencyObject)sender);
+            ListBoxItem itemSelected = (ListBoxItem)lbPreChannel.ContainerFromElement(EffectRowElement(sender));
             if (itemSelected == null)
             {
-                itemSelected = (ListBoxItem)lbFxChannel.ContainerFromElement((DependencyObject)sender);
+                itemSelected = (ListBoxItem)lbFxChannel.ContainerFromElement(EffectRowElement(sender));
             }
             VstEffectListItem currentEffect = (VstEffectListItem)itemSelected.Content;
             if (currentEffect != null && _vgpEngine.VstIsEditEffectOpen(currentEffect.InstanceId) == false)
@@ -953,10 +965,10 @@ namespace VGP_UI
         {
             UIElement realsender = sender as UIElement;
 
-            ListBoxItem itemSelected = (ListBoxItem)lbPreChannel.ContainerFromElement((DependencyObject)sender);
+            ListBoxItem itemSelected = (ListBoxItem)lbPreChannel.ContainerFromElement(EffectRowElement(sender));
             if (itemSelected == null)
             {
-                itemSelected = (ListBoxItem)lbFxChannel.ContainerFromElement((DependencyObject)sender);
+                itemSelected = (ListBoxItem)lbFxChannel.ContainerFromElement(EffectRowElement(sender));
             }
             if (itemSelected != null)
             {
@@ -977,10 +989,10 @@ namespace VGP_UI
 
         private void mnuVstDeleteEffect_Click(object sender, RoutedEventArgs e)
         {
-            ListBoxItem itemSelected = (ListBoxItem)lbPreChannel.ContainerFromElement((DependencyObject)sender);
+            ListBoxItem itemSelected = (ListBoxItem)lbPreChannel.ContainerFromElement(EffectRowElement(sender));
             if (itemSelected == null)
             {
-                itemSelected = (ListBoxItem)lbFxChannel.ContainerFromElement((DependencyObject)sender);
+                itemSelected = (ListBoxItem)lbFxChannel.ContainerFromElement(EffectRowElement(sender));
             }
             VstEffectListItem currentEffect = (VstEffectListItem)itemSelected.Content;
             if (currentEffect != null)
@@ -1117,6 +1129,28 @@ namespace VGP_UI
             }
         }
 
+        /// <summary>
+        /// Receives the characters pedalboadKeypressCallback sends and presses the on-screen pedal
+        /// whose label ends in that character ("P1" for '1', "A", "+", ...).
+        /// </summary>
+        private IntPtr pedalboardWndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+        {
+            if (msg == 0x0102)
+            {
+                string key = ((char)wParam.ToInt32()).ToString();
+                foreach (Button pedal in new Button[] { btnPedal1, btnPedal2, btnPedal3, btnPedal4, btnPedalA, btnPedalB, btnPedalUp, btnPedalDown })
+                {
+                    if (pedal.Content.ToString().EndsWith(key))
+                    {
+                        pedal.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+                        handled = true;
+                        break;
+                    }
+                }
+            }
+            return IntPtr.Zero;
+        }
+
         private void dispatcherTimer_Tick(object sender, EventArgs e)
         {
             int pedal1, pedal2;
@@ -1217,22 +1251,21 @@ namespace VGP_UI
             if (cbPatchName.SelectedIndex != -1)
             {
                 // Banks are 0-based here. The current position within the bank is kept. Stepping
-                // down from bank 0 wraps to Count / PatchesPerBank and stepping up past it wraps
-                // to 0. With 10 patches and 4 per bank, the banks run 0 to 2, and position 3 in
-                // bank 2 would be index 11, so the last patch (index 9) is chosen. With an exact
-                // multiple such as 8 patches, bank 2 has no patches and also lands on the last
-                // one.
+                // down from bank 0 wraps to the last bank, the one holding the last patch, and
+                // stepping up past it wraps to 0. With 10 patches and 4 per bank, the banks run 0
+                // to 2, and position 3 in bank 2 would be index 11, so the last patch (index 9) is
+                // chosen. With 8 patches the banks run 0 to 1.
                 int bank = (cbPatchName.SelectedIndex / _patchList.PatchesPerBank);
                 if (sender == btnPedalDown)
                 {
                     bank--;
                     if (bank < 0)
-                        bank = _patchList.Count / _patchList.PatchesPerBank;
+                        bank = (_patchList.Count - 1) / _patchList.PatchesPerBank;
                 }
                 else
                 {
                     bank++;
-                    if (bank > _patchList.Count / _patchList.PatchesPerBank)
+                    if (bank > (_patchList.Count - 1) / _patchList.PatchesPerBank)
                         bank = 0;
                 }
 

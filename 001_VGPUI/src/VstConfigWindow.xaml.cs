@@ -87,6 +87,7 @@ namespace VGP_UI
             categoryConfig.Items = Settings.Default.VSTEffectCategories;
             categoryConfig.NewItemTitle = Properties.Resources.WT_VST_CATEGORY_NAME;
             categoryConfig.NewItemLabel = Properties.Resources.LABEL_VST_CATEGORY_NEW;
+            categoryConfig.ErrorMessage = Properties.Resources.VGPE_EMPTY_CATEGORY_NAME;
             categoryConfig.IsFolders = false;
 
             bool? result = categoryConfig.ShowDialog();

@@ -207,11 +207,11 @@ namespace VGP.Tests
         }
 
         [Fact]
-        public void Calls_after_shut_down_throw()
+        public void Calls_after_disposing_throw()
         {
             StartSmallDriver();
             Add("Wah", 0);
-            _engine.ShutDown();
+            _engine.Dispose();
             _engine.ShutDown();
 
             Assert.Null(Asio.AsioDrivers.Current);

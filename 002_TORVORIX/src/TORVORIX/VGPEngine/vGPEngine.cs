@@ -258,10 +258,11 @@ namespace TORVORIX.VGPEngine
         #region IDisposable Members
 
         /// <summary>
-        /// No native resources are released here. Dispose only suppresses finalization.
+        /// Disposing shuts the engine down: the driver is stopped and the native objects freed.
         /// </summary>
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
+            ShutDown();
         }
 
         public void Dispose()
