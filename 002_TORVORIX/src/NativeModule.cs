@@ -93,7 +93,6 @@ internal unsafe struct ChannelManager
     public int channelCount;
     public Channel** channels;
     public bool processing;
-    public double sampleRate;
     public int tunerChannel;
     public float* tunerWindow;
     public int tunerFill;
@@ -563,7 +562,6 @@ internal static unsafe class NativeModule
     private static void cppBufferSwitch(AsioDriver* d, AsioChannelManager* acm, ChannelManager* cm, int half)
     {
         int frames = acm->bufferSize;
-        cm->sampleRate = cppDriverGetSampleRate(d);
         for (int c = 0; c < cm->channelCount; c++)
         {
             float* input = acm->inputBuffers[c * 2 + half];
@@ -591,18 +589,18 @@ internal static unsafe class NativeModule
             for (int i = 0; i < frames; i++)
                 output[i] = block[i] * gain;
             if (c == cm->tunerChannel)
-                cppTunerFeed(cm, input, frames);
+                cppTunerFeed(d, cm, input, frames);
         }
     }
 
-    private static void cppTunerFeed(ChannelManager* cm, float* input, int frames)
+    private static void cppTunerFeed(AsioDriver* d, ChannelManager* cm, float* input, int frames)
     {
         for (int i = 0; i < frames; i++)
         {
             cm->tunerWindow[cm->tunerFill++] = input[i];
             if (cm->tunerFill == TunerWindowSize)
             {
-                cppTunerEstimate(cm);
+                cppTunerEstimate(cm, cppDriverGetSampleRate(d));
                 cm->tunerFill = 0;
             }
         }
@@ -614,7 +612,7 @@ internal static unsafe class NativeModule
     /// its neighbours. The pitch gives the note (C = 0) and the distance from it in steps of about 6
     /// cents (8 = in tune). A quiet window or no clear peak gives note -1.
     /// </summary>
-    private static void cppTunerEstimate(ChannelManager* cm)
+    private static void cppTunerEstimate(ChannelManager* cm, double sampleRate)
     {
         float* x = cm->tunerWindow;
         int n = TunerWindowSize;
@@ -623,11 +621,11 @@ internal static unsafe class NativeModule
             energy += x[i] * x[i];
         cm->tunerNote = -1;
         cm->tunerTuning = 8;
-        if (Math.Sqrt(energy / n) < 0.005 || cm->sampleRate <= 0.0)
+        if (Math.Sqrt(energy / n) < 0.005 || sampleRate <= 0.0)
             return;
 
-        int minLag = Math.Max(2, (int)(cm->sampleRate / 1500.0));
-        int maxLag = Math.Min(n / 2, (int)(cm->sampleRate / 50.0));
+        int minLag = Math.Max(2, (int)(sampleRate / 1500.0));
+        int maxLag = Math.Min(n / 2, (int)(sampleRate / 50.0));
         double[] nsdf = new double[maxLag + 2];
         for (int lag = 1; lag <= maxLag + 1; lag++)
         {
@@ -659,7 +657,7 @@ internal static unsafe class NativeModule
         double denominator = a - 2.0 * b + c;
         double period = peak + (denominator != 0.0 ? 0.5 * (a - c) / denominator : 0.0);
 
-        double midi = 69.0 + 12.0 * Math.Log(cm->sampleRate / period / 440.0, 2.0);
+        double midi = 69.0 + 12.0 * Math.Log(sampleRate / period / 440.0, 2.0);
         int nearest = (int)Math.Round(midi);
         cm->tunerNote = ((nearest % 12) + 12) % 12;
         cm->tunerTuning = Math.Max(0, Math.Min(16, 8 + (int)Math.Round((midi - nearest) * 100.0 / 6.0)));
