@@ -392,6 +392,7 @@ namespace VGP_UI
                 nw.ItemName = tempPatchItem.Name;
                 nw.Title = Properties.Resources.WT_PATCH_NEW;
                 nw.NewLabel = Properties.Resources.LABEL_PATCH_NAME;
+                nw.ErrorMessage = Properties.Resources.VGPE_EMPTY_PATCH_NAME;
                 nw.ShowDialog(this);
                 if (nw.DialogResult == true)
                 {

@@ -14,7 +14,6 @@ namespace Vst
 
         private readonly string _name;
         private byte[] _chunk = new byte[0];
-        private bool _editorOpen;
 
         private VstPlugin(string name)
         {
@@ -41,11 +40,6 @@ namespace Vst
             get { return false; }
         }
 
-        public bool EditorOpen
-        {
-            get { return _editorOpen; }
-        }
-
         public unsafe void Process(IntPtr input, IntPtr output, int frames)
         {
             Buffer.MemoryCopy((void*)input, (void*)output, frames * sizeof(float), frames * sizeof(float));
@@ -66,14 +60,12 @@ namespace Vst
         /// </summary>
         public void OpenEditor(IntPtr parent, out int width, out int height)
         {
-            _editorOpen = true;
             width = EditorWidth;
             height = EditorHeight;
         }
 
         public void CloseEditor()
         {
-            _editorOpen = false;
         }
 
         public void Close()
