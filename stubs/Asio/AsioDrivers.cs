@@ -25,7 +25,6 @@ namespace Asio
 
     public class AsioDriver
     {
-        private readonly string _name;
         private readonly int _inputChannels;
         private readonly int _outputChannels;
         private readonly int _bufferSize;
@@ -36,18 +35,12 @@ namespace Asio
         private int _currentHalf;
         private bool _running;
 
-        internal AsioDriver(string name, int inputChannels, int outputChannels, int bufferSize, params double[] sampleRates)
+        internal AsioDriver(int inputChannels, int outputChannels, int bufferSize, params double[] sampleRates)
         {
-            _name = name;
             _inputChannels = inputChannels;
             _outputChannels = outputChannels;
             _bufferSize = bufferSize;
             _sampleRates = sampleRates;
-        }
-
-        public string Name
-        {
-            get { return _name; }
         }
 
         public bool Init()
@@ -216,9 +209,9 @@ namespace Asio
         {
             RemoveCurrentDriver();
             if (name == DriverNames[0])
-                _current = new AsioDriver(name, 2, 2, 256, 44100.0, 48000.0);
+                _current = new AsioDriver(2, 2, 256, 44100.0, 48000.0);
             else if (name == DriverNames[1])
-                _current = new AsioDriver(name, 8, 8, 512, 44100.0, 48000.0, 88200.0, 96000.0);
+                _current = new AsioDriver(8, 8, 512, 44100.0, 48000.0, 88200.0, 96000.0);
             return _current != null;
         }
 

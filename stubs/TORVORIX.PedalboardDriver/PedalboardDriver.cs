@@ -9,8 +9,6 @@ namespace TORVORIX.PedalboardDriver
 
     public class PedalboardDriver
     {
-        private KeypressCallbackDelegate _keypressCallback;
-
         public bool Attached
         {
             get { return false; }
@@ -26,7 +24,6 @@ namespace TORVORIX.PedalboardDriver
 
         public void SetKeypressCallback(KeypressCallbackDelegate callback)
         {
-            _keypressCallback = callback;
         }
 
         public void GetPedalLevels(out int pedal1, out int pedal2)
