@@ -280,9 +280,11 @@ internal static unsafe class NativeModule
         return d->driver != IntPtr.Zero;
     }
 
+    /// <summary>
+    /// Removing the driver exits it.
+    /// </summary>
     internal static void cppUnregisterDriver(AsioDriver* d)
     {
-        Driver(d).Exit();
         Asio.AsioDrivers.RemoveCurrentDriver();
         FreeHandle(ref d->driver);
         _registeredDriver = null;
