@@ -136,8 +136,8 @@ namespace VGP_UI
 
         private void btnOk_Click(object sender, RoutedEventArgs e)
         {
-            // Count reaches zero only if the placeholder row was deleted as well.
-            if (_items.Count < 1)
+            // The list is empty when nothing but the placeholder row is left, or not even that.
+            if (_items.Count < 1 || (_items.Count == 1 && _items[0] == Properties.Resources.ITEM_LIST_NEW))
             {
                 VGPMessageBox window = new VGPMessageBox();
                 window.ShowDialog(this, Properties.Resources.VGPE_EMPTY_VST_FOLDER_LIST, Properties.Resources.VGPE_MB_ERROR_TITLE,
