@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Specialized;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using VGP_UI.Properties;
@@ -37,7 +38,8 @@ namespace VGP_UI
             _channelMap[0][0] = 0;
             _channelMap[1][0] = 1;
 
-            // Rates are stored in kHz and multiplied by 1000 to get Hz, e.g. "44.1" becomes 44100.
+            // Rates are stored in kHz, written with a dot whatever the culture, and multiplied by
+            // 1000 to get Hz, e.g. "44.1" becomes 44100.
             supportedSampleRates = Settings.Default.ASIOSampleRates;
             
             _updating = false;
@@ -105,15 +107,15 @@ namespace VGP_UI
                 for (int i = 0; i < supportedSampleRates.Count; i++)
                 {
                     // Only rates that the current driver accepts are listed.
-                    if (App._vgpEngine.AsioCheckSampleRate(double.Parse(supportedSampleRates[i]) * 1000.0))
+                    if (App._vgpEngine.AsioCheckSampleRate(double.Parse(supportedSampleRates[i], CultureInfo.InvariantCulture) * 1000.0))
                     {
-                        cbSampleRate.Items.Add((double.Parse(supportedSampleRates[i]) * 1000.0).ToString());
-                        if (App._vgpEngine.AsioSampleRate == (double.Parse(supportedSampleRates[i]) * 1000.0))
+                        cbSampleRate.Items.Add((double.Parse(supportedSampleRates[i], CultureInfo.InvariantCulture) * 1000.0).ToString());
+                        if (App._vgpEngine.AsioSampleRate == (double.Parse(supportedSampleRates[i], CultureInfo.InvariantCulture) * 1000.0))
                         {
                             cbSampleRate.SelectedIndex = cbSampleRate.Items.Count - 1;
                             // The rate in use is written back to settings; it is saved where a
                             // rate or a driver is chosen.
-                            Settings.Default.ASIOSampleRate = double.Parse(supportedSampleRates[i]) * 1000.0;
+                            Settings.Default.ASIOSampleRate = double.Parse(supportedSampleRates[i], CultureInfo.InvariantCulture) * 1000.0;
                         }
                     }
                 }
