@@ -712,10 +712,10 @@ namespace VGP_UI
                 ListBox dest = null;
 
                 // look for a listbox under the mouse
-                UIElement o = MainWindowGrid.InputHitTest(e.GetPosition(lbPreChannel)) as UIElement;
+                UIElement o = lbPreChannel.InputHitTest(e.GetPosition(lbPreChannel)) as UIElement;
                 // if we are not over a listbox from the main window, check the effect channel list box
                 if (o == null)
-                    o = MainWindowGrid.InputHitTest(e.GetPosition(lbFxChannel)) as UIElement;
+                    o = lbFxChannel.InputHitTest(e.GetPosition(lbFxChannel)) as UIElement;
                 while (o != null)
                 {
                     if (o.GetType() == typeof(ListBox))
@@ -732,7 +732,8 @@ namespace VGP_UI
                     // view, so dragging past an edge changes the selected item.
                     if (mousepos.Y - dest.BorderThickness.Top < 0)
                     {
-                        if (dest.SelectedIndex != 0)
+                        // With no selection (-1, as after a drop) there is nothing to step up from.
+                        if (dest.SelectedIndex > 0)
                         {
                             dest.SelectedIndex--;
                             dest.ScrollIntoView(dest.SelectedItem);

@@ -355,8 +355,9 @@ namespace VGP_UI
                     {
                         // Dragging down: the item is inserted after the destination first, then
                         // the source is removed. The source index is still valid because the
-                        // insertion came after it. Example: A B C D, source 0, destination 2 gives
-                        // insert at 3, then remove 0, giving B C A D.
+                        // insertion came after it. The removal moves the item up one, and the
+                        // selection follows it. Example: A B C D, source 0, destination 2 gives
+                        // insert at 3, then remove 0, giving B C A D with A at 2.
                         if (_editOnly)
                         {
                             if (destinationIndex == _patchList.Count - 1)
@@ -368,6 +369,7 @@ namespace VGP_UI
                             {
                                 _patchList.Insert(++destinationIndex, sourceItem);
                                 _patchList.RemoveAt(_dragDropSourceIndex);
+                                destinationIndex--;
                             }
                         }
                         else
@@ -381,6 +383,7 @@ namespace VGP_UI
                             }
                             _patchList.Insert(destinationIndex, sourceItem);
                             _patchList.RemoveAt(_dragDropSourceIndex);
+                            destinationIndex--;
                         }
                     }
 
@@ -415,7 +418,11 @@ namespace VGP_UI
         private void dragDrop_DragOver(object sender, DragEventArgs e)
         {
             // The adorner is positioned in WindowGrid coordinates, the element it was created on.
-            _adorner.UpdatePosition(e.GetPosition(WindowGrid));
+            // There is none while other data, such as files, is dragged before any patch was.
+            if (_adorner != null)
+            {
+                _adorner.UpdatePosition(e.GetPosition(WindowGrid));
+            }
 
             // Measure the time that has been elapsed, to avoid too fast process.
             // You may have to reduce or enlarge times to get best result.
@@ -426,8 +433,8 @@ namespace VGP_UI
                 // Get actual position over target list
                 Point position = e.GetPosition(lbPatchList);
                 // Above the inner top edge scrolls up and below the rendered height scrolls down.
-                // Scrolling stops at the first or last item.
-                if (position.Y - lbPatchList.BorderThickness.Top < 0 && lbPatchList.SelectedIndex != 0)
+                // Scrolling stops at the first or last item, and does not go up without a selection.
+                if (position.Y - lbPatchList.BorderThickness.Top < 0 && lbPatchList.SelectedIndex > 0)
                 {
                     lbPatchList.SelectedIndex--;
                     lbPatchList.ScrollIntoView(lbPatchList.SelectedItem);
