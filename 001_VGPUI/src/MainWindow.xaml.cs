@@ -269,8 +269,38 @@ namespace VGP_UI
             dlg.Multiselect = false;
             if (dlg.ShowDialog(this) == true)
             {
-                _patchListFilename = dlg.InitialDirectory + dlg.FileName;
-                LoadPatchList();
+                // Before another list replaces this one, deselecting the current patch asks about
+                // its edits against this list, as a patch change does, and then this list's own
+                // changes are offered for saving. Cancel on either keeps this list and its patch.
+                int selectedPatchIndex = cbPatchName.SelectedIndex;
+                cbPatchName.SelectedIndex = -1;
+                MessageBoxResult result = cbPatchName.SelectedIndex == -1 ? MessageBoxResult.No : MessageBoxResult.Cancel;
+                if (result != MessageBoxResult.Cancel && _patchList.IsDirty)
+                {
+                    VGPMessageBox mb = new VGPMessageBox();
+                    result = mb.ShowDialog(this, String.Format(Properties.Resources.MB_MSG_PATCH_LIST_SAVE_CHANGES, System.IO.Path.GetFileName(_patchListFilename)),
+                        Properties.Resources.WT_PATCH_LIST_SAVE_CHANGES, MessageBoxButton.YesNoCancel, MessageBoxImage.Asterisk);
+                    if (result == MessageBoxResult.Yes)
+                    {
+                        SaveExecuted(null, null);
+                    }
+                }
+                if (result == MessageBoxResult.Cancel)
+                {
+                    // The selection is put back without loading the patch again.
+                    _patchChanging = true;
+                    cbPatchName.SelectedIndex = selectedPatchIndex;
+                    _patchChanging = false;
+                }
+                else
+                {
+                    // The edits are settled, so nothing is compared until a patch of the new list
+                    // is loaded.
+                    _currentPatch = null;
+                    _currentPatchIndex = -1;
+                    _patchListFilename = dlg.InitialDirectory + dlg.FileName;
+                    LoadPatchList();
+                }
             }
         }
 
@@ -484,6 +514,14 @@ namespace VGP_UI
 
         private void configPatchList_Click(object sender, RoutedEventArgs e)
         {
+            // The dialog edits a copy of the list, so the current patch's edits are settled first:
+            // deselecting it asks about them, as a patch change does. Cancel opens no dialog.
+            int selectedPatchIndex = cbPatchName.SelectedIndex;
+            cbPatchName.SelectedIndex = -1;
+            if (cbPatchName.SelectedIndex != -1)
+            {
+                return;
+            }
             SavePatchWindow pw = new SavePatchWindow(true);
             pw.PatchList = _patchList;
             pw.ShowDialog(this);
@@ -491,15 +529,23 @@ namespace VGP_UI
             {
                 // The dialog's list replaces the current one. The old index is reselected by
                 // position, so it may now point at a different patch; this raises
-                // SelectionChanged, which can load it.
+                // SelectionChanged, which loads it with nothing compared, the edits being settled.
                 _patchList = pw.PatchList;
                 _patchList.IsDirty = true;
-                int selectedPatchIndex = cbPatchName.SelectedIndex;
+                _currentPatch = null;
+                _currentPatchIndex = -1;
                 cbPatchName.DataContext = null;
                 cbPatchName.DataContext = _patchList;
                 // now reselect your old patch
                 cbPatchName.SelectedIndex = selectedPatchIndex;
                 
+            }
+            else
+            {
+                // The selection is put back without loading the patch again.
+                _patchChanging = true;
+                cbPatchName.SelectedIndex = selectedPatchIndex;
+                _patchChanging = false;
             }
         }
 
@@ -529,11 +575,12 @@ namespace VGP_UI
         {
             _patchList = PatchList.Load(_patchListFilename);
             // On failure an empty list is kept so that later Count checks still work, and the
-            // combo box is not rebound.
+            // combo box shows it in place of the old patches.
             if (_patchList == null || _patchList.Loaded == false)
             {
                 sbiStatusMessage.Content = "Unable to open default patch file: " + _patchListFilename;
                 _patchList = new PatchList();
+                cbPatchName.DataContext = _patchList;
             }
             else
             {
