@@ -85,7 +85,9 @@ namespace VGP_UI
             {
                 VGPMessageBox mb = new VGPMessageBox();
                 mb.ShowDialog(null, Properties.Resources.VGPE_NO_ASIO_DRIVERS, Properties.Resources.VGPE_MB_CRITICAL_TITLE, MessageBoxButton.OK, MessageBoxImage.Hand);
+                // The window closed here is never shown, so nothing more is set up for it.
                 Close();
+                return;
             }
             string defaultAsio = Settings.Default.ASIODriver;
             // With no configured driver the engine is not started and _channelMap stays null. If
@@ -413,10 +415,26 @@ namespace VGP_UI
                 readerSettings.DtdProcessing = DtdProcessing.Prohibit;
                 readerSettings.XmlResolver = null;
                 XmlReader xmlReader = XmlReader.Create(reader, readerSettings);
-                PatchListItem tempPatchItem = (PatchListItem) xmlPatch.Deserialize(xmlReader);
-                xmlReader.Close();
-                reader.Close();
-                reader.Dispose();
+                PatchListItem tempPatchItem;
+                try
+                {
+                    tempPatchItem = (PatchListItem) xmlPatch.Deserialize(xmlReader);
+                }
+                catch (InvalidOperationException importException)
+                {
+                    // A file that is not a patch, or holds a DTD, is reported and nothing is
+                    // imported.
+                    VGPMessageBox mb = new VGPMessageBox();
+                    mb.ShowDialog(this, importException.Message, Properties.Resources.VGPE_MB_ERROR_TITLE, MessageBoxButton.OK, MessageBoxImage.Hand);
+                    return;
+                }
+                finally
+                {
+                    // The file is closed whether or not it could be read.
+                    xmlReader.Close();
+                    reader.Close();
+                    reader.Dispose();
+                }
 
                 NewItemWindow nw = new NewItemWindow();
                 nw.ItemName = tempPatchItem.Name;
