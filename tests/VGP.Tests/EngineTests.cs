@@ -212,7 +212,6 @@ namespace VGP.Tests
             StartSmallDriver();
             Add("Wah", 0);
             _engine.Dispose();
-            _engine.ShutDown();
 
             Assert.Null(Asio.AsioDrivers.Current);
             Assert.Throws<VGPEngineException>(() => _engine.AsioSampleRate);
