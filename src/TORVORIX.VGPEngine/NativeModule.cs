@@ -124,7 +124,7 @@ internal static unsafe class NativeModule
 
     static NativeModule()
     {
-        b.ModuleUninitializer._ModuleUninitializer.AddHandler(new EventHandler(UnloadRegisteredDriver));
+        CrtImplementationDetails.ModuleUninitializer._ModuleUninitializer.AddHandler(new EventHandler(UnloadRegisteredDriver));
     }
 
     private static void UnloadRegisteredDriver(object source, EventArgs arguments)
