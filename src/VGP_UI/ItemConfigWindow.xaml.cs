@@ -84,7 +84,7 @@ namespace VGP_UI
                 // not on last item (always new) or unselected
                 if (lbItemList.SelectedIndex != lbItemList.Items.Count - 1 && lbItemList.SelectedIndex != -1)
                 {
-                    newItem.ItemName = (string)_items[lbItemList.SelectedIndex];                            
+                    newItem.ItemName = _items[lbItemList.SelectedIndex];                            
                 }
                 newItem.NewLabel = NewItemLabel;
                 newItem.ErrorMessage = ErrorMessage;

@@ -25,8 +25,7 @@ namespace VGP_UI
         #region Fields (28) 
 
         /// <summary>
-        /// These constants index both the engine's chains and _channelMap. The slider handlers pass
-        /// 0 and 1 literally, so the values must stay 0 and 1.
+        /// These constants index both the engine's chains and _channelMap.
         /// </summary>
         private const int PRE_CHANNEL = 0;
         private const int FX_CHANNEL = 1;
@@ -662,14 +661,14 @@ namespace VGP_UI
             lbPreChannel.DataContext = _vgpEngine.VstGetEffectList(PRE_CHANNEL);
             // Setting a slider's Value raises its ValueChanged handler, which writes the volume
             // straight back to the engine.
-            sldPreChannel.Value = (double) _vgpEngine.AsioGetOutputChannelVolume(PRE_CHANNEL);
+            sldPreChannel.Value = _vgpEngine.AsioGetOutputChannelVolume(PRE_CHANNEL);
             
             lbFxChannel.DataContext = null;
             lbFxChannel.DataContext = _vgpEngine.VstGetEffectList(FX_CHANNEL);
-            sldFxChannel.Value = (double)_vgpEngine.AsioGetOutputChannelVolume(FX_CHANNEL);
+            sldFxChannel.Value = _vgpEngine.AsioGetOutputChannelVolume(FX_CHANNEL);
 
-            // The tuner is pointed back at input 0 on every patch load.
-            _vgpEngine.TunerChannel = 0;
+            // The tuner is pointed back at the pre chain's input on every patch load.
+            _vgpEngine.TunerChannel = PRE_CHANNEL;
         }
 
         private void SavePatch(int index)
@@ -728,20 +727,20 @@ namespace VGP_UI
         {
             RemoveAdorner();
 
-            ListBox sourceBox = (ListBox)sender;
-            UIElement o = sourceBox.InputHitTest(e.GetPosition(sourceBox)) as UIElement;
-            ListBoxItem to = (ListBoxItem)sourceBox.ContainerFromElement(o);
+            ListBox destBox = (ListBox)sender;
+            UIElement o = destBox.InputHitTest(e.GetPosition(destBox)) as UIElement;
+            ListBoxItem to = (ListBoxItem)destBox.ContainerFromElement(o);
             int index;
             // Dropping on an item inserts before it; dropping on empty space appends after the
             // last item.
             if (to != null)
             {
                 VstEffectListItem sortedItem = to.Content as VstEffectListItem;
-                index = sourceBox.Items.IndexOf(sortedItem);
+                index = destBox.Items.IndexOf(sortedItem);
             }
             else
             {
-                index = sourceBox.Items.Count;
+                index = destBox.Items.Count;
             }
 
             // See if it is comming from the VST effect list
@@ -749,7 +748,7 @@ namespace VGP_UI
             if (data != null)
             {
                 DataRowView effectItem = (DataRowView)data;
-                AddVstEffectToChannel((ListBox)sender, effectItem["EffectStoreId"].ToString(), index);
+                AddVstEffectToChannel(destBox, effectItem["EffectStoreId"].ToString(), index);
             }
             else
             {
@@ -758,7 +757,7 @@ namespace VGP_UI
                 if (data != null)
                 {
                     VstEffectListItem effect = (VstEffectListItem)data;
-                    MoveVstEffectToChannel((ListBox)sender, index, effect);
+                    MoveVstEffectToChannel(destBox, index, effect);
                 }
             }
         }
@@ -927,14 +926,12 @@ namespace VGP_UI
         {
             // The slider range is 0 to 100; the fractional part is dropped before it is sent to
             // the engine.
-            int value = (int)e.NewValue;
-            _vgpEngine.AsioSetOutputChannelVolume(0, value);
+            _vgpEngine.AsioSetOutputChannelVolume(PRE_CHANNEL, (int)e.NewValue);
         }
 
         private void sldFxChannel_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
-            int value = (int)e.NewValue;
-            _vgpEngine.AsioSetOutputChannelVolume(1, value);
+            _vgpEngine.AsioSetOutputChannelVolume(FX_CHANNEL, (int)e.NewValue);
         }
 
         // Patch Functions
@@ -1030,8 +1027,6 @@ namespace VGP_UI
 
         private void btnVstMuteEffect_Click(object sender, RoutedEventArgs e)
         {
-            UIElement realsender = sender as UIElement;
-
             ListBoxItem itemSelected = (ListBoxItem)lbPreChannel.ContainerFromElement(EffectRowElement(sender));
             if (itemSelected == null)
             {
@@ -1174,24 +1169,23 @@ namespace VGP_UI
 
             if (i1 > 0)
             {
-                IntPtr i = (IntPtr)0;
+                IntPtr key = IntPtr.Zero;
                 switch (i1)
                 {
-                    case 65536: i = (IntPtr)0x31; break;
-                    case 262144: i = (IntPtr)0x32; break;
-                    case 458752: i = (IntPtr)0x33; break;
-                    case 655360: i = (IntPtr)0x34; break;
-                    case 524288: i = (IntPtr)0x2D; break;
-                    case 720896: i = (IntPtr)0x2B; break;
-                    case 327680: i = (IntPtr)0x41; break;
-                    case 131072: i = (IntPtr)0x42; break;
+                    case 65536: key = (IntPtr)0x31; break;
+                    case 262144: key = (IntPtr)0x32; break;
+                    case 458752: key = (IntPtr)0x33; break;
+                    case 655360: key = (IntPtr)0x34; break;
+                    case 524288: key = (IntPtr)0x2D; break;
+                    case 720896: key = (IntPtr)0x2B; break;
+                    case 327680: key = (IntPtr)0x41; break;
+                    case 131072: key = (IntPtr)0x42; break;
                 }
-                if (i != (IntPtr)0)
+                if (key != IntPtr.Zero)
                 {
-                    IntPtr extra = (IntPtr)0;
                     // SendMessage is synchronous, so the character is handled by this window's own
                     // message processing before the callback returns.
-                    NativeMethods.SendMessage(_windowHandle, 0x0102, i, extra);
+                    NativeMethods.SendMessage(_windowHandle, 0x0102, key, IntPtr.Zero);
                 }
             }
         }
@@ -1286,7 +1280,7 @@ namespace VGP_UI
             // it here. _modActive blocks dragging while it is set.
             if (sender != chbMod)
                 this.chbMod.IsChecked = !this.chbMod.IsChecked;
-            _modActive = this.chbMod.IsChecked == true ? true : false;
+            _modActive = this.chbMod.IsChecked == true;
         }
 
         private void btnPedalB_Click(object sender, RoutedEventArgs e)
