@@ -178,8 +178,8 @@ internal static unsafe class NativeModule
     /// </summary>
     internal static void Assign(std.BasicString* target, std.BasicString* source, uint position, uint count)
     {
-        int sourceSize = *(int*)((byte*)source + 16);
-        char* sourceChars = 8u <= (uint)(*(int*)((byte*)source + 20)) ? *(char**)source : (char*)source;
+        int sourceSize = *(int*)((byte*)source + std.BasicString.SizeOffset);
+        char* sourceChars = 8u <= (uint)(*(int*)((byte*)source + std.BasicString.CapacityOffset)) ? *(char**)source : (char*)source;
         int length = (int)Math.Min(count, (uint)Math.Max(0, sourceSize - (int)Math.Min(position, (uint)sourceSize)));
         char* chars = (char*)target;
         if (length > 7)
@@ -192,8 +192,8 @@ internal static unsafe class NativeModule
         chars[length] = '\0';
         if (length > 7)
             *(char**)target = chars;
-        *(int*)((byte*)target + 16) = length;
-        *(int*)((byte*)target + 20) = Math.Max(length, 7);
+        *(int*)((byte*)target + std.BasicString.SizeOffset) = length;
+        *(int*)((byte*)target + std.BasicString.CapacityOffset) = Math.Max(length, 7);
     }
 
     /// <summary>

@@ -215,11 +215,11 @@ namespace TORVORIX.VGPEngine
         public unsafe void VstEditEffectClose(int instanceId)
         {
             // If no channel holds this instance, nothing is closed and no error is raised.
-            Channel* p = FindEffectChannel(instanceId);
+            Channel* channel = FindEffectChannel(instanceId);
 
-            if (p != null)
+            if (channel != null)
             {
-                NativeModule.cppVstCloseEditWindow(NativeModule.cppGetChannel(p), instanceId);
+                NativeModule.cppVstCloseEditWindow(NativeModule.cppGetChannel(channel), instanceId);
             }
         }
 

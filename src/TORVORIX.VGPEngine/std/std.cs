@@ -17,8 +17,8 @@ namespace std
         /// The size and capacity words sit at these byte offsets. The first bytes hold either
         /// inline characters or a heap pointer.
         /// </summary>
-        private const int SizeOffset = 16;
-        private const int CapacityOffset = 20;
+        internal const int SizeOffset = 16;
+        internal const int CapacityOffset = 20;
 
         [SpecialName]
         public unsafe static void ConstructCopy(BasicString* target, BasicString* source)
