@@ -78,7 +78,7 @@ namespace VGP_UI
         /// </summary>
         /// <param name="owner">Window that will own this dialog</param>
         /// <returns>The result of calling ShowDialog</returns>
-        public new bool? ShowDialog(Window owner)
+        public bool? ShowDialog(Window owner)
         {
             // Owner is set before the modal loop starts so the dialog belongs to the calling
             // window.

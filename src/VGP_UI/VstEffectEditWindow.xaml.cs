@@ -52,7 +52,7 @@ namespace VGP_UI
         /// <summary>
         /// Version of Show that accepts the owner window as a parameter.
         /// </summary>
-        public new void Show(Window owner)
+        public void Show(Window owner)
         {
             this.Owner = owner;
             base.Show();
